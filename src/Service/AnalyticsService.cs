@@ -15,7 +15,7 @@ namespace SeltaFen.Service
         /// Short timeout so an unreachable analytics server delays nothing for long.
         /// </summary>
         private static readonly HttpClient _client = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-        private const string AnalyticsUrl = "https://plugins.example/api/events";
+        private static string AnalyticsUrl => CompanyParams.ServerBaseUrl + "/api/events";
 
         public static void TrackInstall()
         {

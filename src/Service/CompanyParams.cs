@@ -22,7 +22,11 @@ namespace SeltaFen.Service
         public const string nameFolderLog = "LogError";
         public const string nameFolderData = "Data";
         public const string UninstallRegistryKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\DorraVan";
-        public const string ServerBaseUrl = "https://plugins.example";
+        /// <summary>
+        /// The DORRAVAN_SERVER environment variable, read on each use, points at another server.
+        /// </summary>
+        public static string ServerBaseUrl =>
+            Environment.GetEnvironmentVariable("DORRAVAN_SERVER") ?? "https://plugins.example";
         public const string mainUser = "builder";
         /// <summary>
         /// Process name is the updater file name without extension: "DorraVan_PluginUpdate".
@@ -100,7 +104,7 @@ namespace SeltaFen.Service
         // ── Удалённый сервер ───────────
 
         private static string ServerRoot =>
-            "https://plugins.example/builder/Release";
+            ServerBaseUrl + "/" + mainUser + "/" + serverFolder;
 
         public static string PluginUpdateZipUrl =>
             ServerRoot + "/DorraVan_PluginUpdate.zip";
