@@ -3,10 +3,13 @@ namespace IWshRuntimeLibrary
     /// <summary>
     /// COM type-equivalence declaration of the Windows Script Host shortcut interface. The GUID and
     /// dispatch IDs must match the COM type library exactly, or calls will bind to the wrong
-    /// members.
+    /// members. It declares only the members the installer calls, not the type library's vtable
+    /// layout, so calls go through IDispatch by these IDs.
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+    [System.Runtime.InteropServices.InterfaceType(
+        System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     [System.Runtime.InteropServices.TypeIdentifier]
     [System.Reflection.DefaultMember("FullName")]
     public interface IWshShortcut

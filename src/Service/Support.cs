@@ -50,6 +50,10 @@ namespace SeltaFen.Service
                         "Не удалось остановить программу обновления. Закройте её вручную через диспетчер задач.",
                         exception);
                 }
+                finally
+                {
+                    process.Dispose();
+                }
             }
         }
     }
