@@ -178,7 +178,7 @@ namespace SeltaFen
 
                     if (remote.Name == "DorraVan_PluginUpdate")
                     {
-                        if (File.Exists(CompanyParams.userProgramUpdateFullPath)) continue;
+                        if (File.Exists(CompanyParams.userPluginUpdateFullPath)) continue;
                         return false;
                     }
                     if (remote.Name == "DorraVan_ProgramUpdate")
@@ -448,7 +448,7 @@ namespace SeltaFen
             {
                 using (var rk = Registry.CurrentUser.OpenSubKey(
                            "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
-                    rk.SetValue(CompanyParams.nameProces, CompanyParams.userProgramUpdateFullPath);
+                    rk.SetValue(CompanyParams.nameProces, CompanyParams.userPluginUpdateFullPath);
             }
             catch (Exception ex)
             {
@@ -468,7 +468,7 @@ namespace SeltaFen
             {
                 var wsh = new IWshRuntimeLibrary.WshShell();
                 var sc = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(shortcutFile);
-                sc.TargetPath = CompanyParams.userProgramUpdateFullPath;
+                sc.TargetPath = CompanyParams.userPluginUpdateFullPath;
                 sc.Save();
             }
             catch (Exception ex)
@@ -483,7 +483,7 @@ namespace SeltaFen
         {
             try
             {
-                var psi = new ProcessStartInfo(CompanyParams.userProgramUpdateFullPath)
+                var psi = new ProcessStartInfo(CompanyParams.userPluginUpdateFullPath)
                 {
                     WorkingDirectory = CompanyParams.userPluginUpdateFolder,
                     UseShellExecute = true
@@ -493,7 +493,7 @@ namespace SeltaFen
             catch (Exception ex)
             {
                 throw new InstallerOperationException("LBI-UPDATER-START-001",
-                    "Первый запуск программы обновления", CompanyParams.userProgramUpdateFullPath,
+                    "Первый запуск программы обновления", CompanyParams.userPluginUpdateFullPath,
                     "Не удалось запустить программу обновления.", ex);
             }
         }

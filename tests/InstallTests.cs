@@ -19,7 +19,7 @@ namespace SeltaFen.Tests
                 var messages = new List<string>();
                 await Instal.InstalAndRegistrationProgram((cur, tot, msg) => messages.Add(msg), true);
 
-                Assert.True(File.Exists(CompanyParams.userProgramUpdateFullPath));
+                Assert.True(File.Exists(CompanyParams.userPluginUpdateFullPath));
                 Assert.True(File.Exists(CompanyParams.userProgramAutoUpdateFullPath));
                 Assert.True(File.Exists(Path.Combine(CompanyParams.userDllStorageFolder, "DorraVan_Tools", "DorraVan.Tools.dll")));
                 string addin = File.ReadAllText(CompanyParams.userAddinFullPath[5]);
@@ -27,7 +27,7 @@ namespace SeltaFen.Tests
                 Assert.Contains(CompanyParams.userRootDirection, addin);
                 Assert.Equal(File.ReadAllText(site.ReleaseFile("manifest.json")), File.ReadAllText(CompanyParams.LocalManifestPath));
                 using (var run = Registry.CurrentUser.OpenSubKey(Site.RunKey))
-                    Assert.Equal(CompanyParams.userProgramUpdateFullPath, run.GetValue(CompanyParams.nameProces));
+                    Assert.Equal(CompanyParams.userPluginUpdateFullPath, run.GetValue(CompanyParams.nameProces));
                 using (var uninstall = Registry.CurrentUser.OpenSubKey(CompanyParams.UninstallRegistryKey))
                     Assert.Equal("\"" + CompanyParams.userInstallerFullPath + "\" /uninstall", uninstall.GetValue("UninstallString"));
                 Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), CompanyParams.nameProces + ".lnk")));

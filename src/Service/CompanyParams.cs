@@ -70,10 +70,9 @@ namespace SeltaFen.Service
             Path.Combine(userLocalRootFolder, nameFolderProgramUpdate);
 
         /// <summary>
-        /// Despite its name, this points inside the PluginUpdate folder; its existence marks the
-        /// add-in as installed.
+        /// The updater in the PluginUpdate folder; its existence marks the add-in as installed.
         /// </summary>
-        public static string userProgramUpdateFullPath =
+        public static string userPluginUpdateFullPath =
             Path.Combine(userPluginUpdateFolder, companyNameFileUpdate);
 
         public static string userProgramAutoUpdateFullPath =

@@ -96,7 +96,7 @@ namespace SeltaFen.ViewModels
 
             // Presence of the updater executable is the only sign of an existing install used
             // here.
-            _isAlreadyInstalled = File.Exists(CompanyParams.userProgramUpdateFullPath);
+            _isAlreadyInstalled = File.Exists(CompanyParams.userPluginUpdateFullPath);
 
             if (_isAlreadyInstalled)
                 SetStatus("DorraVan установлен", StatusKind.Neutral);
