@@ -45,13 +45,13 @@ namespace SeltaFen.Service
         {
             var operationException = FindOperationException(exception);
             // The version is read from the file version of the executing assembly.
-            var apiVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location)
+            var installerVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location)
                 .FileVersion;
             var text = new StringBuilder();
 
             text.AppendLine("DorraVan Installer — диагностический отчёт");
             text.AppendLine("Время: " + DateTimeOffset.Now.ToString("O"));
-            text.AppendLine("Версия установщика: " + apiVersion);
+            text.AppendLine("Версия установщика: " + installerVersion);
             text.AppendLine("Операция: " + operation);
             text.AppendLine("Код ошибки: " + (operationException?.ErrorCode ?? DefaultErrorCode));
             if (operationException != null)
