@@ -400,7 +400,7 @@ namespace SeltaFen
             try
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(
-                           "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DorraVan"))
+                           CompanyParams.UninstallRegistryKey))
                 {
                     string uninstallCommand = "\"" + CompanyParams.userInstallerFullPath + "\" /uninstall";
                     long sizeKb = EstimateInstallSizeKb();
@@ -418,7 +418,7 @@ namespace SeltaFen
             {
                 throw new InstallerOperationException("LBI-REGISTRY-UNINSTALL-001",
                     "Регистрация в списке установленных программ",
-                    "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DorraVan",
+                    CompanyParams.UninstallRegistryKey,
                     "Не удалось зарегистрировать установщик в системе.", ex);
             }
         }

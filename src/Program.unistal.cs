@@ -61,14 +61,14 @@ namespace SeltaFen
             try
             {
                 Registry.CurrentUser.DeleteSubKey(
-                    "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DorraVan",
+                    CompanyParams.UninstallRegistryKey,
                     false);
             }
             catch (Exception ex)
             {
                 throw new Service.InstallerOperationException("LBI-UNINSTALL-REGISTRY-001",
                     "Удаление записи из списка установленных программ",
-                    "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\DorraVan",
+                    CompanyParams.UninstallRegistryKey,
                     "Не удалось удалить запись установщика из системы.", ex);
             }
         }
